@@ -1,0 +1,7 @@
+namespace FenlaNor.App.Infrastructure;
+
+public enum IpcCommand
+{
+    Show,
+    Mount
+}

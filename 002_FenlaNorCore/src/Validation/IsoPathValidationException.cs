@@ -1,0 +1,8 @@
+namespace FenlaNor.Core.Validation;
+
+public sealed class IsoPathValidationException : Exception
+{
+    public IsoPathValidationException(string message) : base(message)
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace FenlaNor.Core.Validation;
+
+public sealed class ValidatedIsoPath
+{
+    internal ValidatedIsoPath(string value)
+    {
+        Value = value;
+    }
+
+    public string Value { get; }
+}
