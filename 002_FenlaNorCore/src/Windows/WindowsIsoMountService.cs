@@ -76,7 +76,8 @@ public sealed class WindowsIsoMountService : IIsoMountService
         using var volumes = new ManagementObjectSearcher(
             _scope,
             new ObjectQuery($"SELECT * FROM MSFT_Volume WHERE DriveType = {CdRomDriveType}"));
-        foreach (ManagementObject volume in volumes.Get())
+        using ManagementObjectCollection volumeList = volumes.Get();
+        foreach (ManagementObject volume in volumeList)
         {
             using (volume)
             {
@@ -84,7 +85,8 @@ public sealed class WindowsIsoMountService : IIsoMountService
                 using var related = new ManagementObjectSearcher(
                     _scope,
                     new ObjectQuery($"ASSOCIATORS OF {{{volume.Path.RelativePath}}} WHERE AssocClass = MSFT_DiskImageToVolume"));
-                foreach (ManagementObject diskImage in related.Get())
+                using ManagementObjectCollection diskImages = related.Get();
+                foreach (ManagementObject diskImage in diskImages)
                 {
                     using (diskImage)
                     {
