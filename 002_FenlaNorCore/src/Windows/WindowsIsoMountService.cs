@@ -73,40 +73,40 @@ public sealed class WindowsIsoMountService : IIsoMountService
     private IReadOnlyList<MountedIso> GetMounted(CancellationToken cancellationToken)
     {
         List<MountedIso> images = [];
-        using var volumes = new ManagementObjectSearcher(
-            _scope,
-            new ObjectQuery($"SELECT * FROM MSFT_Volume WHERE DriveType = {CdRomDriveType}"));
-        using ManagementObjectCollection volumeList = volumes.Get();
-        foreach (ManagementObject volume in volumeList)
+        foreach (ManagementObject volume in Query($"SELECT * FROM MSFT_Volume WHERE DriveType = {CdRomDriveType}"))
         {
-            using (volume)
+            cancellationToken.ThrowIfCancellationRequested();
+            foreach (ManagementObject diskImage in Query($"ASSOCIATORS OF {{{volume.Path.RelativePath}}} WHERE AssocClass = MSFT_DiskImageToVolume"))
             {
-                cancellationToken.ThrowIfCancellationRequested();
-                using var related = new ManagementObjectSearcher(
-                    _scope,
-                    new ObjectQuery($"ASSOCIATORS OF {{{volume.Path.RelativePath}}} WHERE AssocClass = MSFT_DiskImageToVolume"));
-                using ManagementObjectCollection diskImages = related.Get();
-                foreach (ManagementObject diskImage in diskImages)
+                if (Convert.ToInt32(diskImage["StorageType"]) != IsoStorageType)
                 {
-                    using (diskImage)
-                    {
-                        if (Convert.ToInt32(diskImage["StorageType"]) != IsoStorageType)
-                        {
-                            continue;
-                        }
-
-                        string driveLetter = volume["DriveLetter"] is char letter && letter != '\0' ? $"{letter}:" : "";
-                        images.Add(new MountedIso(
-                            diskImage["ImagePath"] as string ?? "",
-                            diskImage["DevicePath"] as string ?? "",
-                            driveLetter,
-                            volume["FileSystemLabel"] as string ?? ""));
-                    }
+                    continue;
                 }
+
+                string driveLetter = volume["DriveLetter"] is char letter && letter != '\0' ? $"{letter}:" : "";
+                images.Add(new MountedIso(
+                    diskImage["ImagePath"] as string ?? "",
+                    diskImage["DevicePath"] as string ?? "",
+                    driveLetter,
+                    volume["FileSystemLabel"] as string ?? ""));
             }
         }
 
         return images;
+    }
+
+    // Each result is disposed once the caller's loop moves past it.
+    private IEnumerable<ManagementObject> Query(string wql)
+    {
+        using var searcher = new ManagementObjectSearcher(_scope, new ObjectQuery(wql));
+        using ManagementObjectCollection results = searcher.Get();
+        foreach (ManagementObject result in results)
+        {
+            using (result)
+            {
+                yield return result;
+            }
+        }
     }
 
     private ManagementObject GetDiskImage(string imagePath)
